@@ -32,6 +32,19 @@ internal static class GlobalHotkey
         return 0;
     }
 
+    private const uint kEventClassKeyboard = 0x6B657962; // 'keyb'
+    private const uint kEventHotKeyPressed = 5;
+
+    /// <summary>Registers one hotkey (Carbon key code and modifiers) for the whole session.</summary>
+    public static unsafe void Register(uint keyCode, uint modifiers, Action onPressed)
+    {
+        s_onPressed = onPressed;
+        var target = GetApplicationEventTarget();
+        EventTypeSpec[] types = [new() { EventClass = kEventClassKeyboard, EventKind = kEventHotKeyPressed }];
+        InstallEventHandler(target, (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, int>)&HotKeyHandler, 1, types, 0, out s_handlerRef);
+        RegisterEventHotKey(keyCode, modifiers, new EventHotKeyID { Signature = 0x464E524C /* 'FNRL' */, Id = 1 }, target, 0, out s_hotKeyRef);
+    }
+
     private static Action? s_onPressed;
     private static nint s_hotKeyRef;
     private static nint s_handlerRef;

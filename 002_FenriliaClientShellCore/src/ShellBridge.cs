@@ -172,6 +172,8 @@ public sealed class ShellBridge : IDisposable
     /// empty → the Documents\notes default.</summary>
     private string ResolveNotesRoot(string literal)
     {
+        if (literal == "~" || literal.StartsWith("~/") || literal.StartsWith(@"~\"))
+            literal = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + literal[1..];
         if (!string.IsNullOrWhiteSpace(literal)) return Environment.ExpandEnvironmentVariables(literal);
         return DefaultNotesRoot;
     }
@@ -736,7 +738,7 @@ public sealed class ShellBridge : IDisposable
     {
         try
         {
-            var source = new Velopack.Sources.SimpleWebSource("https://dl.example");
+            var source = new Velopack.Sources.SimpleWebSource(Environment.GetEnvironmentVariable("FENRILIA_UPDATE_URL") ?? "https://dl.example");
             _updateMgr = new Velopack.UpdateManager(source, new Velopack.UpdateOptions { ExplicitChannel = string.IsNullOrEmpty(channel) ? null : channel });
             if (!_updateMgr.IsInstalled) { ReplyUpdate(""); return; }
             _pendingUpdate = await _updateMgr.CheckForUpdatesAsync();

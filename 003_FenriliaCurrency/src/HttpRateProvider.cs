@@ -8,7 +8,7 @@ namespace Fenrilia.Currency;
 /// </summary>
 public sealed class HttpRateProvider
 {
-    private static readonly Uri Provider = new("https://api.frankfurter.dev/v1/latest?base=USD");
+    private static Uri Provider => new(Environment.GetEnvironmentVariable("FENRILIA_RATES_URL") ?? "https://api.frankfurter.dev/v1/latest?base=USD");
     private HttpClient _http;
 
     public HttpRateProvider(HttpClient http)
