@@ -40,10 +40,10 @@ internal sealed class MacAppHost : IShellHost
             ("drainUiQueue:", (nint)(delegate* unmanaged<nint, nint, nint, void>)&OnDrainUiQueue, "v@:@"),
             ("applicationShouldTerminateAfterLastWindowClosed:", (nint)(delegate* unmanaged<nint, nint, nint, byte>)&OnLastWindowClosed, "c@:@"),
             ("applicationWillTerminate:", (nint)(delegate* unmanaged<nint, nint, nint, void>)&OnWillTerminate, "v@:@"));
-        _handler = ObjC.Send(ObjC.Msg(handlerClass, "alloc"), ObjC.Sel("init"));
+        _handler = ObjC.New(handlerClass);
         ObjC.Send(_app, ObjC.Sel("setDelegate:"), _handler);
 
-        var config = ObjC.New("WKWebViewConfiguration");
+        var config = ObjC.New(ObjC.Cls("WKWebViewConfiguration"));
         ObjC.Send(ObjC.Msg(config, "userContentController"), ObjC.Sel("addScriptMessageHandler:name:"), _handler, ObjC.Str("fenrilia"));
 
         var frame = new CGRect(0, 0, 1100, 760);

@@ -74,7 +74,7 @@ internal static class ObjC
     public static nint Msg(nint receiver, string selector) => Send(receiver, Sel(selector));
 
     /// <summary>[[cls alloc] init]</summary>
-    public static nint New(string cls) => Msg(Msg(Cls(cls), "alloc"), "init");
+    public static nint New(nint cls) => Msg(Msg(cls, "alloc"), "init");
 
     /// <summary>A retained NSString.</summary>
     public static nint Str(string text) => SendUtf8(Msg(Cls("NSString"), "alloc"), Sel("initWithUTF8String:"), text);
