@@ -185,13 +185,14 @@ public sealed class ShellBridge : IDisposable
         if (dir == "notes") return root;
         if (dir == "notes/.trash") return Path.Combine(root, ".trash");
         if (dir == "backups") return Path.Combine(_host.DocumentsRoot, "backups");
-        // A monitored folder: resolve its configured path (its id is the dir's second segment).
+        // A monitored folder: resolve its configured path (its id is the dir's second segment), plus any sub-path.
         var fid = FolderConfig.FolderIdFor(dir);
         if (fid != null)
         {
             var monitored = _folders.FirstOrDefault(f => f.Id == fid)?.Path
                 ?? throw new InvalidOperationException($"unknown monitored folder '{fid}'");
-            return monitored;
+            var segments = dir.Split('/', 3);
+            return segments.Length == 3 ? Path.Combine(monitored, segments[2]) : monitored;
         }
         // App-internal dirs (e.g. "kv") live under the data folder.
         return Path.Combine(DataRoot, dir);

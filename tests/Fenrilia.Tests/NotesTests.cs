@@ -101,6 +101,8 @@ public class NotesTests
         Assert.True(File.Exists(Path.Combine(outside, "inner", "n.md")));
         var listed = (await h.Ask($$"""{"fs":"list","id":4,"dir":"folder/{{fid}}"}""")).GetProperty("entries");
         Assert.Equal("inner/n.md", Assert.Single(listed.EnumerateArray()).GetProperty("name").GetString());
+        var inner = (await h.Ask($$"""{"fs":"list","id":4,"dir":"folder/{{fid}}/inner"}""")).GetProperty("entries");
+        Assert.Equal("n.md", Assert.Single(inner.EnumerateArray()).GetProperty("name").GetString());
 
         h.Relaunch();
         var kept = Assert.Single((await h.Ask("""{"folder":"mlist","id":5}""")).GetProperty("folders").EnumerateArray());
