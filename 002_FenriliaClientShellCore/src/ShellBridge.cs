@@ -307,7 +307,7 @@ public sealed class ShellBridge : IDisposable
                             _host.PostToWeb(JsonFolderReply(id, w => { w.WriteNull("folder"); w.WriteString("reason", reason); }));
                             break;
                         }
-                        var added = new MonitoredFolder((Guid.NewGuid()).ToString("N").Substring(0, 8), Path.GetFullPath(p), new DirectoryInfo(p).Name, sub);
+                        var added = new MonitoredFolder(Guid.NewGuid().ToString("N").Substring(0, 8), Path.GetFullPath(p), new DirectoryInfo(p).Name, sub);
                         var list = _folders.ToList();
                         list.Add(added);
                         _folders = list;
@@ -339,7 +339,7 @@ public sealed class ShellBridge : IDisposable
         }
         catch (Exception ex)
         {
-            try { using var ms2 = new System.IO.MemoryStream(); using (var w2 = new Utf8JsonWriter(ms2)) { w2.WriteStartObject(); w2.WriteNumber("folderr", id); w2.WriteBoolean("ok", false); w2.WriteString("error", ex.Message); w2.WriteEndObject(); } _host.PostToWeb(System.Text.Encoding.UTF8.GetString(ms2.ToArray())); } catch { }
+            try { using var ms = new System.IO.MemoryStream(); using (var w = new Utf8JsonWriter(ms)) { w.WriteStartObject(); w.WriteNumber("folderr", id); w.WriteBoolean("ok", false); w.WriteString("error", ex.Message); w.WriteEndObject(); } _host.PostToWeb(System.Text.Encoding.UTF8.GetString(ms.ToArray())); } catch { }
         }
     }
 
