@@ -51,11 +51,10 @@ internal static class MacSingleInstance
     {
         try
         {
-            const string NSDistributedNotificationCenter = "NSDistributedNotificationCenter";
-            nint center = ObjC.Msg(ObjC.Cls(NSDistributedNotificationCenter), "defaultCenter");
+            nint center = ObjC.Msg(ObjC.Cls("NSDistributedNotificationCenter"), "defaultCenter");
             if (center == 0) return;
             ObjC.SendV(center, ObjC.Sel("postNotificationName:object:userInfo:deliverImmediately:"),
-                ObjC.Str(SurfaceNotification), 0, 0, (nint)1);
+                ObjC.Str(SurfaceNotification), 0, 0, 1);
         }
         catch { }
     }
@@ -65,8 +64,7 @@ internal static class MacSingleInstance
     {
         try
         {
-            const string NSDistributedNotificationCenter = "NSDistributedNotificationCenter";
-            nint center = ObjC.Msg(ObjC.Cls(NSDistributedNotificationCenter), "defaultCenter");
+            nint center = ObjC.Msg(ObjC.Cls("NSDistributedNotificationCenter"), "defaultCenter");
             if (center == 0) return;
             ObjC.SendV(center, ObjC.Sel("addObserver:selector:name:object:"),
                 observer, ObjC.Sel(selector), ObjC.Str(SurfaceNotification), 0);
