@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Fenrilia.Currency;
 
-/// <summary>Parses a Frankfurter API response ({@code {"rates":{"EUR":0.91,...}}}) into a decimal map.</summary>
+/// <summary>Parses a Frankfurter API response (<c>{"rates":{"EUR":0.91,...}}</c>) into a decimal map.</summary>
 public static class RateParsing
 {
     public static IReadOnlyDictionary<string, decimal> RatesFromJson(string json)
